@@ -5,7 +5,7 @@ using Avalonia.Media;
 namespace PeltaDor.Agent.Tray.Views
 {
     /// <summary>
-    /// Compiled bindings in the XAML expect a MainWindowViewModel as DataContext.
+    /// Compiled bindings in the XAML expect a UimDialogViewModel as DataContext.
     /// </summary>
     public class UimPanel : UserControl
     {
