@@ -72,4 +72,30 @@ public class PipeTests : IDisposable
             await server.StopAsync();
         }
     }
+
+    [Fact]
+    public async Task TraySeesTheCoreStopAndReconnectsWhenItStartsAgain()
+    {
+        var server = StartCore(out _);
+        var client = await ConnectTrayAsync(c => c.CoreVersion != "");
+        try
+        {
+            await server.StopAsync();
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (client.IsConnected && DateTime.UtcNow < deadline)
+                await Task.Delay(100);
+            Assert.False(client.IsConnected);
+
+            server = StartCore(out _);
+            deadline = DateTime.UtcNow.AddSeconds(20);
+            while (!client.IsConnected && DateTime.UtcNow < deadline)
+                await Task.Delay(100);
+            Assert.True(client.IsConnected);
+        }
+        finally
+        {
+            await client.StopAsync();
+            await server.StopAsync();
+        }
+    }
 }

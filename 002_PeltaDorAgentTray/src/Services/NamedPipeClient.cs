@@ -369,7 +369,7 @@ public class NamedPipeClient : INotifyPropertyChanged, IDisposable
         
         // The loop ends when the server drops the pipe or a stop is requested. Null reads from
         // closure or read errors are skipped without being counted.
-        while (_pipeClient.IsConnected && !cancellationToken.IsCancellationRequested)
+        while (IsConnected && _pipeClient.IsConnected && !cancellationToken.IsCancellationRequested)
         {
             var response = await ReadMessageAsync(cancellationToken);
             if (!string.IsNullOrEmpty(response))
@@ -408,11 +408,12 @@ public class NamedPipeClient : INotifyPropertyChanged, IDisposable
             Log.Verbose("Pipe. Reading message from pipe (buffer size: {BufferSize})", buffer.Length);
             
             var bytesRead = await _pipeClient.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
-            // Zero bytes means the server closed its end. Returning null lets the loop condition
-            // see the pipe as disconnected.
+            // Zero bytes means the server closed its end. IsConnected is cleared so the loop
+            // condition sees the pipe as disconnected; the stream's own flag stays set on Unix.
             if (bytesRead == 0)
             {
                 Log.Debug("Pipe. No bytes read from pipe (connection might be closed)");
+                IsConnected = false;
                 return null;
             }
 
