@@ -32,6 +32,8 @@ public class TrayTests
             var uimPanel = window.GetVisualDescendants().OfType<UimPanel>().Single();
             Assert.True(uimPanel.IsEffectivelyVisible);
             Assert.Equal("Durum kontrol ediliyor...", uimPanel.FindControl<TextBlock>("UimStatusTextBlock")!.Text);
+            viewModel.UimPanelViewModel!.ActivateUimCommand.Execute(null);
+            Assert.Equal("Aktivasyon kodu boş olamaz.", viewModel.UimPanelViewModel.StatusMessage);
             var updatePanel = window.GetVisualDescendants().OfType<UpdateAvailablePanel>().Single();
             Assert.True(updatePanel.IsEffectivelyVisible);
             Assert.Contains(updatePanel.GetVisualDescendants().OfType<Button>(), b => (string?)b.Content == "Güncelle");
@@ -43,6 +45,9 @@ public class TrayTests
             Assert.True(window.IsVisible);
             applicationViewModel.Hide();
             Assert.False(window.IsVisible);
+            Assert.NotEmpty(desktop.Windows);
+            applicationViewModel.Exit();
+            Assert.Empty(desktop.Windows);
         }
         finally
         {
