@@ -39,6 +39,7 @@ public static class TestMachine
 
     public static void Reset()
     {
+        Directory.CreateDirectory(CacheDir);
         foreach (var name in new[] { "versions.cache", "safeurls.cache" })
             File.Delete(Path.Combine(CacheDir, name));
         File.Delete(UimFilePath);
