@@ -23,7 +23,6 @@ public static class TestMachine
 
     public static void WriteVersionsCache(int signerAgentWindowsVersion, int signerAppWindowsVersion, string? signerAgentWindowsUrl = null)
     {
-        Directory.CreateDirectory(CacheDir);
         File.WriteAllText(Path.Combine(CacheDir, "versions.cache"), JsonSerializer.Serialize(new
         {
             Timestamp = DateTime.UtcNow.ToString("o"),
@@ -33,7 +32,6 @@ public static class TestMachine
 
     public static void WriteSafeUrlsCache(string data)
     {
-        Directory.CreateDirectory(CacheDir);
         File.WriteAllText(Path.Combine(CacheDir, "safeurls.cache"), JsonSerializer.Serialize(new { Timestamp = DateTime.UtcNow.ToString("o"), Data = data }));
     }
 
