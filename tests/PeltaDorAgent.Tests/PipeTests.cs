@@ -91,6 +91,15 @@ public class PipeTests : IDisposable
             while (!client.IsConnected && DateTime.UtcNow < deadline)
                 await Task.Delay(100);
             Assert.True(client.IsConnected);
+
+            // The tray's client stopped and started again connects again.
+            await client.StopAsync();
+            Assert.False(client.IsConnected);
+            client.Start();
+            deadline = DateTime.UtcNow.AddSeconds(20);
+            while (!client.IsConnected && DateTime.UtcNow < deadline)
+                await Task.Delay(100);
+            Assert.True(client.IsConnected);
         }
         finally
         {

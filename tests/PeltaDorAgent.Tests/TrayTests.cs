@@ -4,6 +4,8 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using PeltaDor.Agent.Tray;
 using PeltaDor.Agent.Tray.ViewModels;
 using PeltaDor.Agent.Tray.Views;
@@ -56,7 +58,7 @@ public class TrayTests
     }
 
     [Fact]
-    public async Task UpdateWithoutUrlOrWithAFailingUrlSaysSo()
+    public async Task UpdateWithoutUrlWithAFailingUrlOrWhenCancelledSaysSo()
     {
         var viewModel = new UpdateAvailableViewModel { DownloadUrl = "" };
         await viewModel.Update();
@@ -65,6 +67,29 @@ public class TrayTests
         viewModel.DownloadUrl = "http://127.0.0.1:1/agent.msi";
         await viewModel.Update();
         Assert.Equal("İndirme başarısız oldu.", viewModel.StatusMessage);
+        Assert.False(viewModel.IsDownloading);
+
+        // Cancelled mid-download: the rest of the file arrives after the cancel, and no installer starts.
+        var rest = new TaskCompletionSource();
+        await using var server = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        server.MapGet("/agent.msi", async (HttpContext context) =>
+        {
+            context.Response.ContentLength = 2;
+            await context.Response.Body.WriteAsync(new byte[1]);
+            await context.Response.Body.FlushAsync();
+            await rest.Task;
+            await context.Response.Body.WriteAsync(new byte[1]);
+        });
+        await server.StartAsync();
+        viewModel.DownloadUrl = server.Urls.First() + "/agent.msi";
+        var update = viewModel.Update();
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (viewModel.StatusMessage != "İndiriliyor... %50" && DateTime.UtcNow < deadline)
+            await Task.Delay(50);
+        viewModel.Cancel();
+        rest.SetResult();
+        await update;
+        Assert.Equal("İndirme iptal edildi.", viewModel.StatusMessage);
         Assert.False(viewModel.IsDownloading);
     }
 }

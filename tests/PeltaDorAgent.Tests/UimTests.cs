@@ -89,7 +89,7 @@ public class UimTests : IClassFixture<UimHubFixture>, IAsyncLifetime
     [Fact]
     public async Task OpenSessionReturnsTheMessageOfTheHubsError()
     {
-        _signalRClient.Configure(_hub.BaseUrl + "/uimHub");
+        await _signalRClient.Configure(_hub.BaseUrl + "/uimHub");
         Assert.True(await _signalRClient.Connect());
 
         var result = await _signalRClient.OpenSession(Environment.MachineName, _hub.ActivationCode("unknown-id"));

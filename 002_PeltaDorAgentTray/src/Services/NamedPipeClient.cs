@@ -27,7 +27,7 @@ public class NamedPipeClient : INotifyPropertyChanged, IDisposable
     private bool _disposed;
     private NamedPipeClientStream? _pipeClient;
     private readonly object _lock = new();
-    private readonly CancellationTokenSource _cancellationTokenSource;
+    private CancellationTokenSource _cancellationTokenSource;
     private Task? _listeningTask;
     /// <summary>
     /// Only the source-generated context resolves types here, so any type passed to Serialize or
@@ -104,7 +104,11 @@ public class NamedPipeClient : INotifyPropertyChanged, IDisposable
         get => _sbbServiceStatus;
         private set
         {
-            _sbbServiceStatus = value;
+            if (_sbbServiceStatus != value)
+            {
+                _sbbServiceStatus = value;
+                NotifyPropertyChanged(nameof(SbbServiceStatus));
+            }
         }
     }
 
@@ -241,6 +245,14 @@ public class NamedPipeClient : INotifyPropertyChanged, IDisposable
                 return;
             }
             
+            // A source cancelled by StopAsync is replaced, so a loop started again is not ended
+            // at once.
+            if (_cancellationTokenSource.IsCancellationRequested)
+            {
+                _cancellationTokenSource.Dispose();
+                _cancellationTokenSource = new CancellationTokenSource();
+            }
+
             // Task.Run keeps the connect and read loop off the caller's thread, so Start returns
             // at once.
             _listeningTask = Task.Run(() => ListenForMessagesAsync(_cancellationTokenSource.Token));
@@ -420,6 +432,11 @@ public class NamedPipeClient : INotifyPropertyChanged, IDisposable
             var message = Encoding.UTF8.GetString(buffer, 0, bytesRead);
             Log.Verbose("Pipe. Successfully read {BytesRead} bytes from pipe", bytesRead);
             return message;
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // A stop cancels the pending read; that is no read error.
+            return null;
         }
         catch (Exception ex)
         {

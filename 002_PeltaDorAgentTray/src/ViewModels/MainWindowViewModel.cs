@@ -298,7 +298,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 // Only Windows opens the file. Elsewhere the fallback runs, and it also acts only
                 // on Windows, so nothing opens.
-                Process.Start("notepad.exe", $"{lastLog}");
+                Process.Start("notepad.exe", $"{lastLog}")?.Dispose();
             }
             else
             {
@@ -320,7 +320,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                Process.Start("explorer.exe", logDir);
+                Process.Start("explorer.exe", logDir)?.Dispose();
             }
         }
         catch (Exception)

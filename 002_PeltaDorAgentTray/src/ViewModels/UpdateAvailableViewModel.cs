@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -16,6 +17,7 @@ public partial class UpdateAvailableViewModel : ViewModelBase
     public event EventHandler? UpdateCancelled;
 
     private EventHandler<ProgressEventArgs>? progressChanged;
+    private CancellationTokenSource? downloadCancellation;
 
     private bool isDownloading;
     private int progressPercentage;
@@ -38,6 +40,7 @@ public partial class UpdateAvailableViewModel : ViewModelBase
         IsDownloading = true;
         StatusMessage = "Yeni sürüm indiriliyor...";
         ProgressPercentage = 0;
+        downloadCancellation = new CancellationTokenSource();
 
         try
         {
@@ -53,6 +56,7 @@ public partial class UpdateAvailableViewModel : ViewModelBase
 
     private async Task DownloadAndInstallNewVersion()
     {
+        var cancellationToken = downloadCancellation!.Token;
         string tempPath = Path.GetTempPath();
         string msiFilePath = Path.Combine(tempPath, $"PeltaDorAgentUpdate_{DateTime.Now:yyyyMMddHHmmss}.msi");
 
@@ -67,7 +71,11 @@ public partial class UpdateAvailableViewModel : ViewModelBase
                     StatusMessage = $"İndiriliyor... %{ProgressPercentage}";
                     progressChanged?.Invoke(this, new ProgressEventArgs(totalFileSize, totalBytesDownloaded, progressPercentage.Value));
                  }
-            });
+            }, cancellationToken);
+
+            // Cancel has already said so; a cancelled download starts no installer.
+            if (cancellationToken.IsCancellationRequested)
+                return;
 
             if (success)
             {
@@ -128,7 +136,7 @@ public partial class UpdateAvailableViewModel : ViewModelBase
         }
     }
 
-    private async Task<bool> DownloadFileAsync(string fileUrl, string destinationPath, Action<long?, long, double?> onProgressChanged)
+    private async Task<bool> DownloadFileAsync(string fileUrl, string destinationPath, Action<long?, long, double?> onProgressChanged, CancellationToken cancellationToken)
     {
         try
         {
@@ -137,21 +145,21 @@ public partial class UpdateAvailableViewModel : ViewModelBase
                 // A longer timeout may be necessary for larger files
                 client.Timeout = TimeSpan.FromMinutes(10);
 
-                using (var response = await client.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead))
+                using (var response = await client.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
                 {
                     response.EnsureSuccessStatusCode();
 
                     long? totalFileSize = response.Content.Headers.ContentLength;
-                    using (var stream = await response.Content.ReadAsStreamAsync())
+                    using (var stream = await response.Content.ReadAsStreamAsync(cancellationToken))
                     using (var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         long totalBytesDownloaded = 0;
                         byte[] buffer = new byte[8192];
                         int bytesRead;
                         
-                        while ((bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                        while ((bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
                         {
-                            await fileStream.WriteAsync(buffer, 0, bytesRead);
+                            await fileStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);
                             totalBytesDownloaded += bytesRead;
 
                             double? progress = totalFileSize.HasValue ? (double)totalBytesDownloaded / totalFileSize.Value * 100 : null;
@@ -175,6 +183,7 @@ public partial class UpdateAvailableViewModel : ViewModelBase
     {
         if (IsDownloading)
         {
+            downloadCancellation?.Cancel();
             StatusMessage = "İndirme iptal edildi.";
             IsDownloading = false;
         }

@@ -297,7 +297,7 @@ namespace PeltaDor.Agent.Core.Services
                     this.AddLog($"SafeUrls downloaded from: {endpoint}");
                     
                     // Map endpoint to stable summary code
-                    SafeUrlUtil.LogSummary = endpoint.Contains("setup.vendor.example", StringComparison.OrdinalIgnoreCase) 
+                    SafeUrlUtil.LogSummary = endpoint.Contains("storage-primary.vendor.example", StringComparison.OrdinalIgnoreCase) 
                         ? "DOWNLOADEDFROMSERVER.PRIMARY" 
                         : "DOWNLOADEDFROMSERVER.FALLBACK";
                     
@@ -360,7 +360,7 @@ namespace PeltaDor.Agent.Core.Services
                 var json = await File.ReadAllTextAsync(_cacheFilePath);
 
                 // JSON validity check
-                var doc = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
 
                 if (doc.RootElement.TryGetProperty("Timestamp", out var tsElem) && 
                     doc.RootElement.TryGetProperty("Data", out var dataElem))

@@ -21,7 +21,7 @@ public partial class SignalRClient
     /// <summary>
     /// A blank address is logged and ignored, and any existing connection is left in place.
     /// </summary>
-    public void Configure(string hubAddress)
+    public async Task Configure(string hubAddress)
     {
         if (string.IsNullOrWhiteSpace(hubAddress))
         {
@@ -40,7 +40,7 @@ public partial class SignalRClient
 
             try
             {
-                connection.StopAsync();
+                await connection.StopAsync();
                 Log.Information("SignalRClient. Configure. Connection StopAsync OK.");
             }
             catch (Exception ex)
@@ -50,7 +50,7 @@ public partial class SignalRClient
 
             try
             {
-                connection.DisposeAsync();
+                await connection.DisposeAsync();
                 Log.Information("SignalRClient. Configure. Connection DisposeAsync OK.");
             }
             catch (Exception ex)

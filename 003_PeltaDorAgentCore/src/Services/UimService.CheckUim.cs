@@ -19,7 +19,7 @@ public partial class UimService
                 return;
             }
 
-            _signalRClient.Configure(apiAddress);
+            await _signalRClient.Configure(apiAddress);
             if (!await _signalRClient.Connect())
             {
                 Log.Warning("UimService. CheckUim. Cannot connect to {apiAddress}.", apiAddress);

@@ -28,14 +28,14 @@ public partial class UimService
     /// <summary>
     /// Only acts on Windows; on other platforms IsUimActive keeps its current value.
     /// </summary>
-    public void CheckAndConnectToUim()
+    public async Task CheckAndConnectToUim()
     {
         if (Environment.OSVersion.Platform == PlatformID.Win32NT)
         {
             var uimFile = CheckUimFile();
             if (!string.IsNullOrWhiteSpace(uimFile))
             {
-                this.CheckUim(uimFile);
+                await this.CheckUim(uimFile);
             }
             else
             {

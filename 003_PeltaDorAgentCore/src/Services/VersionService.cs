@@ -182,7 +182,7 @@ public class VersionService
                 return (null, null, true);
 
             var cacheContent = await File.ReadAllTextAsync(_cacheFilePath);
-            var cacheData = JsonDocument.Parse(cacheContent);
+            using var cacheData = JsonDocument.Parse(cacheContent);
 
             DateTime? timestamp = null;
             if (cacheData.RootElement.TryGetProperty("Timestamp", out var timestampElement))

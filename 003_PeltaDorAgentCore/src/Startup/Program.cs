@@ -28,7 +28,7 @@ sealed class Program
             sbbService.Start();
             var safeUrls = await safeUrlService.GetSafeUrlsAsync();
             Log.Information("PeltaDor Core Service. {Count} safe URLs loaded.", safeUrls.Length);
-            uimService.CheckAndConnectToUim();
+            await uimService.CheckAndConnectToUim();
             namedPipeServer.Start();
 
             // Runs until Ctrl+C or SIGTERM.
