@@ -22,7 +22,7 @@ public class App : Application
     // Store reference to hidden MainWindow for later use
     private MainWindow? _hiddenMainWindow;
 
-    public bool _minimized {
+    public bool StartMinimized {
         set => _startMinimized = value;
     }
 
@@ -43,7 +43,7 @@ public class App : Application
             // hidden. Any other arguments are ignored.
             if (desktop.Args is { Length: > 0 } && desktop.Args[0] == "minimized")
             {
-                _minimized = true;
+                StartMinimized = true;
                 shouldStartHidden = true;
                 Log.Information("Tray. Application started with 'minimized' parameter");
             }

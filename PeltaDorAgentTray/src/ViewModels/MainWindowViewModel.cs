@@ -106,7 +106,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    public void OpenWebSiteCommand() 
+    public void OpenWebSite() 
         => OpenUrl("https://signer-portal.example");
 
     public bool IsUimPanelVisible

@@ -84,7 +84,7 @@ public partial class UimDialogViewModel : ViewModelBase
     }
     
     [RelayCommand]
-    public async Task CloseUimPanelCommand()
+    public async Task CloseUimPanel()
     {
         UimPanelClosed?.Invoke(this, EventArgs.Empty);
     }
