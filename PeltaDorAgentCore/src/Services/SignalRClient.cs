@@ -161,16 +161,16 @@ public partial class SignalRClient
     {
         Log.Information("SignalRClient. OpenSession. Start.");
 
-        string shaValue;
+        string token;
         try
         {
             // The token is "<yyyyMMddHHmm><deviceId>|<activationCode>_<HMAC hex>", using local
             // time at minute resolution. The HMAC covers everything before the underscore; device
             // "D7" with code "AC" gives the stamp, then "D7|AC_", then the hex digest.
             var nowToString = DateTime.Now.ToString("yyyyMMddHHmm");
-            var key = nowToString + deviceId + "|" + activationCode;
-            var hashValue = Types.HMACHelper.HashHMACHex("YOUR_HMAC_KEY", key);
-            shaValue = nowToString + deviceId + "|" + activationCode + "_" + hashValue;
+            var data = nowToString + deviceId + "|" + activationCode;
+            var hashValue = Types.HMACHelper.HashHMACHex("YOUR_HMAC_KEY", data);
+            token = nowToString + deviceId + "|" + activationCode + "_" + hashValue;
         }
         catch (Exception ex)
         {
@@ -180,7 +180,7 @@ public partial class SignalRClient
 
         try
         {
-            string? loginResult = await connection.InvokeCoreAsync<string>("Login", new[] { shaValue });
+            string? loginResult = await connection.InvokeCoreAsync<string>("Login", new[] { token });
             if (string.IsNullOrWhiteSpace(loginResult))
             {
                 Log.Error("SignalRClient. OpenSession. loginResult is null.");

@@ -12,7 +12,7 @@ public partial class UimService
     {
         try
         {
-            if (!GetUniqueIdAndActivationCode(activationCode, out _, out string apiAddress))
+            if (!GetUniqueIdAndApiAddress(activationCode, out _, out string apiAddress))
             {
                 Log.Warning("UimService. CheckUim. Activation code cannot be decoded.");
                 IsUimActive = false;

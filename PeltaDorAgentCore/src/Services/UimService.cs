@@ -75,21 +75,21 @@ public partial class UimService
     /// gives uniqueId "u1". With no '|', both outputs get the same string. On false the out values
     /// may still hold the parsed fields, and invalid base64 is caught.
     /// </summary>
-    private bool GetUniqueIdAndActivationCode(string modalText, out string uniqueId, out string apiAddress)
+    private bool GetUniqueIdAndApiAddress(string activationCode, out string uniqueId, out string apiAddress)
     {
         uniqueId = "";
         apiAddress = "";
 
         try
         {
-            // modal text base64 decode
-            if (!string.IsNullOrWhiteSpace(modalText))
+            // activation code base64 decode
+            if (!string.IsNullOrWhiteSpace(activationCode))
             {
-                var decodedModalText = Convert.FromBase64String(modalText);
-                var modalTexts = System.Text.UTF8Encoding.UTF8.GetString(decodedModalText).Split("|");
+                var decodedActivationCode = Convert.FromBase64String(activationCode);
+                var activationCodeFields = System.Text.UTF8Encoding.UTF8.GetString(decodedActivationCode).Split("|");
 
-                uniqueId = modalTexts.First();
-                apiAddress = modalTexts.Last();
+                uniqueId = activationCodeFields.First();
+                apiAddress = activationCodeFields.Last();
                 if (Uri.IsWellFormedUriString(apiAddress, UriKind.Absolute))
                 {
                     return true;
@@ -242,7 +242,7 @@ public partial class UimService
             if (string.IsNullOrWhiteSpace(activationCode))
                 return "";
 
-            if (GetUniqueIdAndActivationCode(activationCode, out string uniqueId, out string apiAddress))
+            if (GetUniqueIdAndApiAddress(activationCode, out string uniqueId, out string apiAddress))
             {
                 return apiAddress;
             }
@@ -266,7 +266,7 @@ public partial class UimService
             if (string.IsNullOrWhiteSpace(activationCode))
                 return "";
 
-            if (GetUniqueIdAndActivationCode(activationCode, out string uniqueId, out string apiAddress))
+            if (GetUniqueIdAndApiAddress(activationCode, out string uniqueId, out string apiAddress))
             {
                 return uniqueId;
             }
