@@ -11,12 +11,11 @@ public static class AppConfiguration
     /// </summary>
     public static X509Certificate2 GetEmbeddedSslCertificate(string password)
     {
-        var assembly = Assembly.GetExecutingAssembly();
         using var stream = Assembly.GetCallingAssembly().GetManifestResourceStream("SslCertificate.pfx");
         if (stream == null)
             throw new FileNotFoundException("Embedded SSL certificate not found. Logical name: SslCertificate.pfx");
         byte[] data = new byte[stream.Length];
-        _ = stream.Read(data, 0, (int)data.Length);
+        _ = stream.Read(data, 0, data.Length);
         Console.WriteLine("[DEBUG] SSL Certificate password: '***'");
         Console.WriteLine($"[DEBUG] Certificate bytes length: {data.Length}");
         // MachineKeySet puts the private key in the machine key store rather than a user profile.

@@ -19,7 +19,6 @@ public class UimSignerAppSignRequest
     public string? UimSetting_CertificateData { get; set; }
     public string? UimSetting_PkcsLibrary { get; set; }
     public int UimSetting_Slot { get; set; }
-#nullable enable
     public string? UimPin { get; set; }
 }
 

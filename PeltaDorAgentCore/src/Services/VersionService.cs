@@ -290,8 +290,7 @@ public class VersionService
                             // The file is written before the snapshot swap. A failed download
                             // leaves both the file and the snapshot unchanged.
                             await SaveToCacheAsync(freshData);
-                            var result = freshData.result;
-                            _snapshot = new VersionSnapshot { Data = result, CachedAtUtc = DateTime.UtcNow };
+                            _snapshot = new VersionSnapshot { Data = freshData.result, CachedAtUtc = DateTime.UtcNow };
                         }
                     }
                     finally

@@ -36,15 +36,15 @@ namespace PeltaDor.Agent.Tray.Views
             }
 
 
-            UimStatusIndicator = this.FindNameScope()?.Find<global::Avalonia.Controls.Shapes.Ellipse>("UimStatusIndicator");;
-            UimStatusTextBlock = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBlock>("UimStatusTextBlock");;
-            ActiveUimPanel = this.FindNameScope()?.Find<global::Avalonia.Controls.StackPanel>("ActiveUimPanel");;
-            ApiUrlTextBlock = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBlock>("ApiUrlTextBlock");;
-            UniqueIdTextBlock = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBlock>("UniqueIdTextBlock");;
-            ActivationCodePanel = this.FindNameScope()?.Find<global::Avalonia.Controls.StackPanel>("ActivationCodePanel");;
-            ActivationCodeTextBox = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBox>("ActivationCodeTextBox");;
-            ActivateButton = this.FindNameScope()?.Find<global::Avalonia.Controls.Button>("ActivateButton");;
-            DeactivateButton = this.FindNameScope()?.Find<global::Avalonia.Controls.Button>("DeactivateButton");;
+            UimStatusIndicator = this.FindNameScope()?.Find<global::Avalonia.Controls.Shapes.Ellipse>("UimStatusIndicator");
+            UimStatusTextBlock = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBlock>("UimStatusTextBlock");
+            ActiveUimPanel = this.FindNameScope()?.Find<global::Avalonia.Controls.StackPanel>("ActiveUimPanel");
+            ApiUrlTextBlock = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBlock>("ApiUrlTextBlock");
+            UniqueIdTextBlock = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBlock>("UniqueIdTextBlock");
+            ActivationCodePanel = this.FindNameScope()?.Find<global::Avalonia.Controls.StackPanel>("ActivationCodePanel");
+            ActivationCodeTextBox = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBox>("ActivationCodeTextBox");
+            ActivateButton = this.FindNameScope()?.Find<global::Avalonia.Controls.Button>("ActivateButton");
+            DeactivateButton = this.FindNameScope()?.Find<global::Avalonia.Controls.Button>("DeactivateButton");
         }
     }
 }
